@@ -434,6 +434,8 @@ namespace CEActZoneRemoval
                                     {
                                         h = (Math.Min(h, 100 - top)) / 100;
                                         w = (Math.Min(w, 100 - left)) / 100;
+                                        left /= 100;
+                                        top /= 100;
                                     }
                                     var llx = width * left;
                                     var lly = height * (1 - top - h);
@@ -790,6 +792,8 @@ namespace CEActZoneRemoval
                                 {
                                     h = (Math.Min(h, 100 - top)) / 100;
                                     w = (Math.Min(w, 100 - left)) / 100;
+                                    left /= 100;
+                                    top /= 100;
                                 }
                                 var llx = width * left;
                                 var lly = height * (1 - top - h);
@@ -832,7 +836,7 @@ namespace CEActZoneRemoval
                                         }
                                     }
 
-                                    RedactionAnnotation ra = new RedactionAnnotation(pdf.Pages[1], sqRect)
+                                    RedactionAnnotation ra = new RedactionAnnotation(pdf.Pages[iPage + 1], sqRect)
                                     {
                                         FillColor = GetAsposeColor(settings.FillColor),
                                     };
@@ -1188,10 +1192,10 @@ namespace CEActZoneRemoval
                         DrawableRectangle? rect = null;
                         if (z.Width < 1 && z.Height < 1)
                         {
-                            rect = new DrawableRectangle((int)(image.Width * left), (int)(image.Height * top), (int)(image.Width * w), (int)(image.Height * h));
+                            rect = new DrawableRectangle((int)(image.Width * left), (int)(image.Height * top), (int)(image.Width * (left + w)), (int)(image.Height * (top + h)));
                         } else
                         {
-                            rect = new DrawableRectangle((int)(image.Width * left / 100), (int)(image.Height * top / 100), (int)(image.Width * w / 100), (int)(image.Height * h / 100));
+                            rect = new DrawableRectangle((int)(image.Width * left / 100), (int)(image.Height * top / 100), (int)(image.Width * (left + w) / 100), (int)(image.Height * (top + h) / 100));
                         }
                         image.Draw(col, strokeWidth, fillColor, rect);
 
