@@ -836,7 +836,7 @@ namespace CEActZoneRemoval
                                         }
                                     }
 
-                                    RedactionAnnotation ra = new RedactionAnnotation(pdf.Pages[iPage + 1], sqRect)
+                                    RedactionAnnotation ra = new RedactionAnnotation(pdf.Pages[1], sqRect)
                                     {
                                         FillColor = GetAsposeColor(settings.FillColor),
                                     };
