@@ -1,5 +1,4 @@
 using CEActZoneRemoval.Settings;
-using CECommon;
 using CECommon.Structures;
 using ImageMagick;
 using Xunit;
