@@ -373,20 +373,25 @@ namespace CEActZoneRemoval
                             }
                         });
 
-                        using (Document origPdf = new Document(dict[0]))
+                        try
                         {
-                            for (int i = 1; i < dict.Count; i++)
+                            using (Document origPdf = new Document(dict[0]))
                             {
-                                progress?.Report(new ProgressMessage("Adding file: " + Path.GetFileName(dict[i]), processId, ProgressTypes.Activity_Document));
-                                Document merge = new Document(dict[i]);
-                                docs.Add(merge);
-                                origPdf.Pages.Add(merge.Pages);
+                                for (int i = 1; i < dict.Count; i++)
+                                {
+                                    progress?.Report(new ProgressMessage("Adding file: " + Path.GetFileName(dict[i]), processId, ProgressTypes.Activity_Document));
+                                    Document merge = new Document(dict[i]);
+                                    docs.Add(merge);
+                                    origPdf.Pages.Add(merge.Pages);
+                                }
+                                origPdf.Save(newFile);
+
                             }
-                            origPdf.Save(newFile);
-
                         }
-
-                        docs.ForEach(p => p.Dispose());
+                        finally
+                        {
+                            docs.ForEach(p => p.Dispose());
+                        }
                         foreach (var kv in dict)
                         {
                             File.Delete(kv.Value);
@@ -719,21 +724,26 @@ namespace CEActZoneRemoval
                             }
                         });
 
-                        using (Document origPdf = new Document(dict[0]))
+                        try
                         {
-                            for (int i = 1; i < dict.Count; i++)
+                            using (Document origPdf = new Document(dict[0]))
                             {
-                                progress.Report(new ProgressMessage("Adding file: " + Path.GetFileName(dict[i]), processId, ProgressTypes.Activity_Document));
-                                Document merge = new Document(dict[i]);
-                                docs.Add(merge);
-                                origPdf.Pages.Add(merge.Pages);
+                                for (int i = 1; i < dict.Count; i++)
+                                {
+                                    progress.Report(new ProgressMessage("Adding file: " + Path.GetFileName(dict[i]), processId, ProgressTypes.Activity_Document));
+                                    Document merge = new Document(dict[i]);
+                                    docs.Add(merge);
+                                    origPdf.Pages.Add(merge.Pages);
+                                }
+                                progress.Report(new ProgressMessage("Saving merged file", processId, ProgressTypes.Activity_Document));
+                                origPdf.Save(newFile);
+
                             }
-                            progress.Report(new ProgressMessage("Saving merged file", processId, ProgressTypes.Activity_Document));
-                            origPdf.Save(newFile);
-
                         }
-
-                        docs.ForEach(p => p.Dispose());
+                        finally
+                        {
+                            docs.ForEach(p => p.Dispose());
+                        }
                         foreach (var kv in dict)
                         {
                             File.Delete(kv.Value);
@@ -836,7 +846,7 @@ namespace CEActZoneRemoval
                                         }
                                     }
 
-                                    RedactionAnnotation ra = new RedactionAnnotation(pdf.Pages[1], sqRect)
+                                    RedactionAnnotation ra = new RedactionAnnotation(pdf.Pages[iPage + 1], sqRect)
                                     {
                                         FillColor = GetAsposeColor(settings.FillColor),
                                     };
@@ -894,7 +904,7 @@ namespace CEActZoneRemoval
                                     textFragCollections.Visit(page);
 
 
-                                    for (int i = 1; i < textFragCollections.TextFragments.Count; i++)
+                                    for (int i = 1; i <= textFragCollections.TextFragments.Count; i++)
                                     {
                                         var fr = textFragCollections.TextFragments[i];
                                         var match = textAbsorber.FirstOrDefault(p => (int)p.Position.YIndent == (int)fr.Position.YIndent && (int)p.Position.XIndent == (int)fr.Position.XIndent && p.Page == fr.Page && p.Text.Equals(fr.Text));
@@ -917,7 +927,7 @@ namespace CEActZoneRemoval
                                                         fr.Position = existing.Position;
                                                     }
 
-                                                    textAbsorber.Remove(match);
+                                                    textAbsorber.Remove(existing);
 
                                                     foundOne = true;
                                                     break;

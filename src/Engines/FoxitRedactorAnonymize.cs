@@ -764,15 +764,12 @@ namespace CEActZoneRemoval.Engines
             long position = page.GetFirstGraphicsObjectPosition(GraphicsObject.Type.e_TypeText);
             while (position > 0)
             {
-                position = page.GetNextGraphicsObjectPosition(position, GraphicsObject.Type.e_TypeText);
-                if (position > 0)
+                MarkedContent markedContent = page.GetGraphicsObject(position).GetTextObject().GetMarkedContent();
+                if (markedContent.GetItemCount() > 0 && markedContent.GetItemMCID(0) == mcid)
                 {
-                    MarkedContent markedContent = page.GetGraphicsObject(position).GetTextObject().GetMarkedContent();
-                    if (markedContent.GetItemMCID(0) == mcid)
-                    {
-                        return markedContent;
-                    }
+                    return markedContent;
                 }
+                position = page.GetNextGraphicsObjectPosition(position, GraphicsObject.Type.e_TypeText);
             }
             
             return null;

@@ -110,7 +110,7 @@ namespace CEActZoneRemoval.Engines
                             Width = (rect.right - rect.left) / width,
                             Height = (rect.top - rect.bottom) / height,
                             Left = rect.left / width,
-                            Top = ((height - rect.top) - (int)(rect.top - rect.bottom)) / height
+                            Top = (height - rect.top) / height
                         };
 
                         lastTop = (int)rect.top;
@@ -165,7 +165,7 @@ namespace CEActZoneRemoval.Engines
                             Width = (rect.right - rect.left) / width,
                             Height = (rect.top - rect.bottom) / height,
                             Left = rect.left / width,
-                            Top = ((height - rect.top) - (int)(rect.top - rect.bottom)) / height
+                            Top = (height - rect.top) / height
                         };
 
                         lastTop = (int)rect.top;

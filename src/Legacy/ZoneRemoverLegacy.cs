@@ -394,18 +394,24 @@ namespace CEActZoneRemoval.Legacy
                                 File.Delete(kv.Value);
                             }
                         });
-                        using (Document outputDC = new Document(dict[0]))
+                        try
                         {
-                            for (int i = 1; i < dict.Count; i++)
+                            using (Document outputDC = new Document(dict[0]))
                             {
-                                progress?.Report(new ProgressMessage("Adding file: " + Path.GetFileName(dict[i]), processId, ProgressTypes.Notice));
-                                Document dc2 = new Document(dict[i]);
-                                extraDocs.Add(dc2);
-                                outputDC.Pages.Add(dc2.Pages);
+                                for (int i = 1; i < dict.Count; i++)
+                                {
+                                    progress?.Report(new ProgressMessage("Adding file: " + Path.GetFileName(dict[i]), processId, ProgressTypes.Notice));
+                                    Document dc2 = new Document(dict[i]);
+                                    extraDocs.Add(dc2);
+                                    outputDC.Pages.Add(dc2.Pages);
+                                }
+                                outputDC.Save(tmpName);
                             }
-                            outputDC.Save(tmpName);
                         }
-                        extraDocs.ForEach(p => p.Dispose());
+                        finally
+                        {
+                            extraDocs.ForEach(p => p.Dispose());
+                        }
                         foreach (var kv in dict)
                         {
                             File.Delete(kv.Value);
@@ -455,6 +461,8 @@ namespace CEActZoneRemoval.Legacy
                                     {
                                         height2 = Math.Min(height2, 100 - top)/100;
                                         width2 = Math.Min(width2, 100 - left)/100;
+                                        left /= 100;
+                                        top /= 100;
                                     }
 
                                     double llx = (width * (left));
@@ -719,19 +727,25 @@ namespace CEActZoneRemoval.Legacy
                                 File.Delete(kv.Value);
                             }
                         });
-                        using (Document outputDC = new Document(dict[0]))
+                        try
                         {
-                            for (int i = 1; i < dict.Count; i++)
+                            using (Document outputDC = new Document(dict[0]))
                             {
-                                progress.Report(new ProgressMessage("Adding file: " + Path.GetFileName(dict[i]), processId, ProgressTypes.Notice));
-                                Document dc2 = new Document(dict[i]);
-                                extraDocs.Add(dc2);                                
-                                outputDC.Pages.Add(dc2.Pages);
+                                for (int i = 1; i < dict.Count; i++)
+                                {
+                                    progress.Report(new ProgressMessage("Adding file: " + Path.GetFileName(dict[i]), processId, ProgressTypes.Notice));
+                                    Document dc2 = new Document(dict[i]);
+                                    extraDocs.Add(dc2);                                
+                                    outputDC.Pages.Add(dc2.Pages);
+                                }
+                                progress.Report(new ProgressMessage("Saving merged file", processId, ProgressTypes.Notice));
+                                outputDC.Save(tmpName);
                             }
-                            progress.Report(new ProgressMessage("Saving merged file", processId, ProgressTypes.Notice));
-                            outputDC.Save(tmpName);
                         }
-                        extraDocs.ForEach(p => p.Dispose());
+                        finally
+                        {
+                            extraDocs.ForEach(p => p.Dispose());
+                        }
                         foreach (var kv in dict)
                         {
                             File.Delete(kv.Value);
@@ -800,6 +814,8 @@ namespace CEActZoneRemoval.Legacy
                                     {
                                         height2 = Math.Min(height2, 100 - top)/100;
                                         width2 = Math.Min(width2, 100 - left)/100;
+                                        left /= 100;
+                                        top /= 100;
                                     }
 
                                     double llx = (width * (left));
@@ -856,7 +872,7 @@ namespace CEActZoneRemoval.Legacy
                                             }
                                         }
 
-                                        Aspose.Pdf.Annotations.RedactionAnnotation ann = new Aspose.Pdf.Annotations.RedactionAnnotation(dc.Pages[1], redarea);
+                                        Aspose.Pdf.Annotations.RedactionAnnotation ann = new Aspose.Pdf.Annotations.RedactionAnnotation(dc.Pages[iPage + 1], redarea);
                                         ann.FillColor = GetAsposeColor(settings.FillColor);
                                         ann.BorderColor = settings.BorderColor != ZoneRemovalColors.None ? GetAsposeColor(settings.BorderColor) : GetAsposeColor(settings.FillColor);
                                         ann.Color = GetAsposeColor(settings.TextColor);
@@ -925,7 +941,7 @@ namespace CEActZoneRemoval.Legacy
                                             absorber.Reset();
                                             absorber.Visit(page);
                                            
-                                            for (int i = 1; i < absorber.TextFragments.Count; i++)
+                                            for (int i = 1; i <= absorber.TextFragments.Count; i++)
                                             {
                                                 var t1 = absorber.TextFragments[i];
                                                 TextFragment replace = places.FirstOrDefault(p =>
@@ -951,7 +967,7 @@ namespace CEActZoneRemoval.Legacy
                                                             {
                                                                 t1.Position = f.Position;
                                                             }
-                                                            places.Remove(replace);
+                                                            places.Remove(f);
                                                             foundreplace = true;
                                                             break;
                                                         }
@@ -1223,16 +1239,16 @@ namespace CEActZoneRemoval.Legacy
                             rectangle = new DrawableRectangle(
                                             (int)(image.Width * left),
                                             (int)(image.Height * top),
-                                            (int)(image.Width * width2),
-                                            (int)(image.Height * height2));
+                                            (int)(image.Width * (left + width2)),
+                                            (int)(image.Height * (top + height2)));
                         }
                         else
                         {
                             rectangle = new DrawableRectangle(
                                             (int)(image.Width * left / 100.0),
                                             (int)(image.Height * top / 100.0),
-                                            (int)(image.Width * width2 / 100.0),
-                                            (int)(image.Height * height2 / 100.0));
+                                            (int)(image.Width * (left + width2) / 100.0),
+                                            (int)(image.Height * (top + height2) / 100.0));
                         }
 
                         image.Draw(
@@ -1330,6 +1346,8 @@ namespace CEActZoneRemoval.Legacy
                         {
                             height2 = Math.Min(height2, 100 - top) / 100;
                             width2 = Math.Min(width2, 100 - left) / 100;
+                            left /= 100;
+                            top /= 100;
                         }
 
                         double llx = (width * (left));

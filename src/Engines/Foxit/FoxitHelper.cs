@@ -103,7 +103,7 @@ namespace CEActZoneRemoval.Engines.Foxit
       localTime.minute = (ushort)utcDateTime.Minute;
       localTime.second = (ushort)utcDateTime.Second;
       localTime.utc_hour_offset = (short)utcDateTime.Offset.Hours;
-      localTime.utc_minute_offset = (ushort)utcDateTime.Offset.Minutes;
+      localTime.utc_minute_offset = (ushort)Math.Abs(utcDateTime.Offset.Minutes);
       return localTime;
     }
 
@@ -125,11 +125,11 @@ namespace CEActZoneRemoval.Engines.Foxit
             StringBuilder replacement = new StringBuilder();
             replacement.Append($"{x.ReplacementPart}");
 
-            if ((x.StartIndex > 0 && redacted[x.StartIndex] >= '0' && redacted[x.StartIndex] <= '9') || (redacted[x.StartIndex] >= 'A' && redacted[x.StartIndex] <= 'Z') || (redacted[x.StartIndex] >= '=' && redacted[x.StartIndex] <= 'z'))
+            if (x.StartIndex < redacted.Length && ((redacted[x.StartIndex] >= '0' && redacted[x.StartIndex] <= '9') || (redacted[x.StartIndex] >= 'A' && redacted[x.StartIndex] <= 'Z') || (redacted[x.StartIndex] >= '=' && redacted[x.StartIndex] <= 'z')))
             {
               replacement.Append(" ");
             }
-            if (x.StartIndex - 1 > 0 && ((redacted[x.StartIndex - 1] >= '0' && redacted[x.StartIndex - 1] <= '9') || (redacted[x.StartIndex - 1] >= 'A' && redacted[x.StartIndex - 1] <= 'Z') || (redacted[x.StartIndex - 1] >= '=' && redacted[x.StartIndex - 1] <= 'z')))
+            if (x.StartIndex - 1 >= 0 && ((redacted[x.StartIndex - 1] >= '0' && redacted[x.StartIndex - 1] <= '9') || (redacted[x.StartIndex - 1] >= 'A' && redacted[x.StartIndex - 1] <= 'Z') || (redacted[x.StartIndex - 1] >= '=' && redacted[x.StartIndex - 1] <= 'z')))
             {
               replacement.Insert(0, ' ');
             }
@@ -156,7 +156,7 @@ namespace CEActZoneRemoval.Engines.Foxit
           var y = original.IndexOf(x.RedactedPart, startIndex, StringComparison.OrdinalIgnoreCase);
           if (y == -1)
           {
-            return;
+            break;
           }
 
           var z = redacted.IndexOf(x.RedactedPart, startIndex, StringComparison.OrdinalIgnoreCase);
