@@ -240,7 +240,6 @@ namespace CEActZoneRemoval
                 {
                     var pages = zones.Select(p => p.Line.PageIndex).Distinct();
                     List<TextStampZone> txtZones = new List<TextStampZone>();
-                    List<TextStampZone> corTxtZones = new List<TextStampZone>();
                     int pagesWithManyZones = 0;
                     foreach (var p in pages)
                     {
@@ -414,7 +413,6 @@ namespace CEActZoneRemoval
                                     throw new Exception("Page rotation is not implemented");
                                 }
 
-                                int cnt = 0;
 
                                 foreach (var zone in zones.Where(p => p.Line.PageIndex == iPage))
                                 {
@@ -428,10 +426,6 @@ namespace CEActZoneRemoval
                                     var h = line.Height;
                                     if (isGenerated)
                                     {
-                                        left = Math.Max(line.Left, 0);
-                                        top = Math.Max(line.Top, 0);
-                                        w = line.Width;
-                                        h = line.Height;
                                         h = Math.Min(h, 1 - top);
                                         w = Math.Min(w, 1 - left);
                                     }
@@ -469,7 +463,6 @@ namespace CEActZoneRemoval
                                         pdf.Pages[iPage + 1].Annotations.Add(squareAnnotation);
                                     }
 
-                                    cnt++;
                                 }
                             }
 
@@ -479,13 +472,10 @@ namespace CEActZoneRemoval
                             {
                                 pageIndex++;
 
-                                int t = 0;
                                 if (!(settings.ZoneRemovalMode == ZoneRemovalModes.MarkOnly) | isZoneSelectionPreview)
                                 {
-                                    t = 0;
                                     foreach (var zone in txtZones.Where(p => p.PageIndex == pageIndex).ToList())
                                     {
-                                        t++;
                                         var txt = new TextStamp(zone.Text);
                                         txt.Background = false;
                                         txt.Opacity = 1;
@@ -498,7 +488,7 @@ namespace CEActZoneRemoval
 
                                         var optSize = 5;
 
-                                        if ((font.MeasureString(zone.Text, 5) > txt.Width) || txt.Height < 4)
+                                        if ((font.MeasureString(zone.Text, optSize) > txt.Width) || txt.Height < 4)
                                         {
                                             txt.Scale = true;
                                             {
@@ -750,7 +740,7 @@ namespace CEActZoneRemoval
                         }
                         return newFile;
                     }
-                    TextFragmentAbsorber? textFragCollections = null;
+                    TextFragmentAbsorber? textAbsorber = null;
                     ImagePlacementAbsorber? imageAbsorber = null;
                     using (Document pdf = new Document(medium.FileName))
                     {
@@ -768,7 +758,7 @@ namespace CEActZoneRemoval
 
                             List<Aspose.Pdf.Rectangle> imageRegions = new List<Aspose.Pdf.Rectangle>();
 
-                            bool pageHasText = !(settings.ZoneRemovalMode == ZoneRemovalModes.MarkOnly) && HasPageText(ref textFragCollections, pdf.Pages[iPage + 1]);
+                            bool pageHasText = !(settings.ZoneRemovalMode == ZoneRemovalModes.MarkOnly) && HasPageText(ref textAbsorber, pdf.Pages[iPage + 1]);
                             if (!medium.IsGenerated && settings.ZoneRemovalMode != ZoneRemovalModes.MarkOnly)
                             {
                                 if (pageHasText)
@@ -778,7 +768,6 @@ namespace CEActZoneRemoval
                                 }
                             }
 
-                            int cnt2 = 0;
                             foreach (var zone in zones.Where(p => p.Line.PageIndex == iPage))
                             {
                                 var line = zone.Line;
@@ -791,10 +780,6 @@ namespace CEActZoneRemoval
                                 var h = line.Height;
                                 if (isGenerated)
                                 {
-                                    left = Math.Max(line.Left, 0);
-                                    top = Math.Max(line.Top, 0);
-                                    w = line.Width;
-                                    h = line.Height;
                                     h = Math.Min(h, 1 - top);
                                     w = Math.Min(w, 1 - left);
                                 }
@@ -822,9 +807,9 @@ namespace CEActZoneRemoval
                                     bool redactWord = false;
                                     if (!medium.IsGenerated & pageHasText && !zone.IsPreventZoneShrinking)
                                     {
-                                        foreach (var imageRegions2 in imageRegions)
+                                        foreach (var imageRegion in imageRegions)
                                         {
-                                            if (sqRect.IsIntersect(imageRegions2) || (sqRect.LLX <= imageRegions2.URX && sqRect.URX >= imageRegions2.LLX && sqRect.URY >= imageRegions2.LLY && sqRect.LLY <= imageRegions2.URY))
+                                            if (sqRect.IsIntersect(imageRegion) || (sqRect.LLX <= imageRegion.URX && sqRect.URX >= imageRegion.LLX && sqRect.URY >= imageRegion.LLY && sqRect.LLY <= imageRegion.URY))
                                             {
                                                 redactWord = true;
                                                 break;
@@ -854,14 +839,12 @@ namespace CEActZoneRemoval
                                     ra.BorderColor = settings.BorderColor != ZoneRemovalColors.None ? GetAsposeColor(settings.BorderColor) : GetAsposeColor(settings.FillColor);
                                     ra.Color = GetAsposeColor(settings.TextColor);
                                     ra.TextAlignment = HorizontalAlignment.Left;
-                                    var redaction2 = ra;
-                                    pdf.Pages[iPage + 1].Annotations.Add(redaction2);
+                                    pdf.Pages[iPage + 1].Annotations.Add(ra);
                                 }
                                 else
                                 {
                                     corTxtZones.Add(new TextStampZone() { Llx = llx, Lly = lly, Ury = ury, Urx = urx, PageIndex = iPage + 1 });
                                 }
-                                cnt2++;
                             }
                         }
                         int pageIndex = 0;
@@ -871,7 +854,7 @@ namespace CEActZoneRemoval
                         bool hasDevanagari = false;
                         foreach (var page in pdf.Pages)
                         {
-                            var textAbsorber = textFragCollections?.TextFragments;
+                            var fragmentsBeforeRedaction = textAbsorber?.TextFragments;
                             pageIndex++;
 
                             var font2 = FontRepository.FindFont("Arial");
@@ -898,21 +881,21 @@ namespace CEActZoneRemoval
                                     }
                                 }
 
-                                if (textFragCollections != null)
+                                if (textAbsorber != null)
                                 {
-                                    textFragCollections.Reset();
-                                    textFragCollections.Visit(page);
+                                    textAbsorber.Reset();
+                                    textAbsorber.Visit(page);
 
 
-                                    for (int i = 1; i <= textFragCollections.TextFragments.Count; i++)
+                                    for (int i = 1; i <= textAbsorber.TextFragments.Count; i++)
                                     {
-                                        var fr = textFragCollections.TextFragments[i];
-                                        var match = textAbsorber.FirstOrDefault(p => (int)p.Position.YIndent == (int)fr.Position.YIndent && (int)p.Position.XIndent == (int)fr.Position.XIndent && p.Page == fr.Page && p.Text.Equals(fr.Text));
+                                        var fr = textAbsorber.TextFragments[i];
+                                        var match = fragmentsBeforeRedaction.FirstOrDefault(p => (int)p.Position.YIndent == (int)fr.Position.YIndent && (int)p.Position.XIndent == (int)fr.Position.XIndent && p.Page == fr.Page && p.Text.Equals(fr.Text));
                                         if (match == null)
                                         {
-                                            var line = textAbsorber.ToList().Where(p => (int)p.Position.YIndent == (int)fr.Position.YIndent && p.Text.Equals(fr.Text) && p.Page == fr.Page);
+                                            var sameLineFragments = fragmentsBeforeRedaction.ToList().Where(p => (int)p.Position.YIndent == (int)fr.Position.YIndent && p.Text.Equals(fr.Text) && p.Page == fr.Page);
                                             bool foundOne = false;
-                                            foreach (var existing in line)
+                                            foreach (var existing in sameLineFragments)
                                             {
 
                                                 var diff = Math.Abs((int)existing.Position.XIndent - (int)fr.Position.XIndent);
@@ -927,7 +910,7 @@ namespace CEActZoneRemoval
                                                         fr.Position = existing.Position;
                                                     }
 
-                                                    textAbsorber.Remove(existing);
+                                                    fragmentsBeforeRedaction.Remove(existing);
 
                                                     foundOne = true;
                                                     break;
@@ -935,17 +918,17 @@ namespace CEActZoneRemoval
                                             }
                                             if (!foundOne)
                                             {
-                                                var newLine = textAbsorber.FirstOrDefault(p => (int)p.Position.YIndent == (int)fr.Position.YIndent && (int)p.Position.XIndent > (int)fr.Position.XIndent && p.Page == fr.Page && p.Text.Equals(fr.Text));
-                                                if (newLine != null && (int)newLine.Position.XIndent > (int)fr.Position.XIndent)
+                                                var fragmentToTheRight = fragmentsBeforeRedaction.FirstOrDefault(p => (int)p.Position.YIndent == (int)fr.Position.YIndent && (int)p.Position.XIndent > (int)fr.Position.XIndent && p.Page == fr.Page && p.Text.Equals(fr.Text));
+                                                if (fragmentToTheRight != null && (int)fragmentToTheRight.Position.XIndent > (int)fr.Position.XIndent)
                                                 {
-                                                    fr.Position = newLine.Position;
+                                                    fr.Position = fragmentToTheRight.Position;
                                                     foundOne = true;
                                                 }
                                             }
 
                                             if (foundOne)
                                             {
-                                                foreach (var fr2 in textFragCollections.TextFragments.Where(p => p.Text.Contains("f") && (int)p.Position.YIndent == (int)fr.Position.YIndent && p.Page == fr.Page && !((int)p.Position.XIndent == (int)fr.Position.XIndent)).ToList())
+                                                foreach (var fr2 in textAbsorber.TextFragments.Where(p => p.Text.Contains("f") && (int)p.Position.YIndent == (int)fr.Position.YIndent && p.Page == fr.Page && !((int)p.Position.XIndent == (int)fr.Position.XIndent)).ToList())
                                                 {
                                                     bool textAdded = false;
                                                     try
@@ -985,15 +968,13 @@ namespace CEActZoneRemoval
                                         }
                                         else
                                         {
-                                            textAbsorber.Remove(match);
+                                            fragmentsBeforeRedaction.Remove(match);
                                         }
                                     }
                                 }
                             }
-                            int t = 0;
                             foreach (var zone in corTxtZones.Where(p => p.PageIndex == pageIndex))
                             {
-                                t++;
                                 if (settings.ZoneRemovalMode != ZoneRemovalModes.MarkOnly)
                                 {
                                     var sqAnn = new Aspose.Pdf.Annotations.SquareAnnotation(page, new Aspose.Pdf.Rectangle(zone.Llx - 1, zone.Lly - 1, zone.Urx + 1, zone.Ury + 1))
@@ -1031,10 +1012,8 @@ namespace CEActZoneRemoval
 
                             if (settings.ZoneRemovalMode != ZoneRemovalModes.MarkOnly)
                             {
-                                t = 0;
                                 foreach (var zone in txtZones.Where(p => p.PageIndex == pageIndex))
                                 {
-                                    t++;
 
                                     var txt = new TextStamp(zone.Text);
                                     txt.Background = false;
@@ -1049,7 +1028,7 @@ namespace CEActZoneRemoval
                                     var optSize = 5;
 
                                     {
-                                        if ((font.MeasureString(zone.Text, 5) > txt.Width) || txt.Height < 4)
+                                        if ((font.MeasureString(zone.Text, optSize) > txt.Width) || txt.Height < 4)
                                         {
                                             txt.Scale = true;
                                             {
@@ -1178,7 +1157,7 @@ namespace CEActZoneRemoval
                 MagickReadSettings rs = new MagickReadSettings()
                 {
                     FrameIndex = (uint)Math.Max(0, i),
-                    FrameCount = (uint)1,
+                    FrameCount = 1,
                 };
                 using (MagickImage image = new MagickImage(fileName, rs))
                 {
@@ -1188,13 +1167,6 @@ namespace CEActZoneRemoval
                         var top = z.Top;
                         var w = z.Width;
                         var h = z.Height;
-                        if (z.Width < 1 && z.Height < 1)
-                        {
-                            left = z.Left;
-                            top = z.Top;
-                            w = z.Width;
-                            h = z.Height;
-                        }
 
                         DrawableStrokeColor col = new DrawableStrokeColor(new MagickColor(settings.BorderColor.ToString()));
                         DrawableStrokeWidth strokeWidth = new DrawableStrokeWidth(3);
