@@ -296,16 +296,16 @@ namespace CEActZoneRemoval.Legacy
                             {
                                 if (dc.Pages[i].Rotate != Rotation.None)
                                 {
-                                    string nname = medium.FileName + "_" + i.ToString() + ".tif";
+                                    string tiffFileName = medium.FileName + "_" + i.ToString() + ".tif";
                                     Aspose.Pdf.Devices.TiffSettings ts = new Aspose.Pdf.Devices.TiffSettings()
                                     {
                                     };
-                                    new Aspose.Pdf.Devices.TiffDevice(new Aspose.Pdf.Devices.Resolution(900)).Process(dc, i, i, nname);
-                                    using (Document dc2 = new Document())
+                                    new Aspose.Pdf.Devices.TiffDevice(new Aspose.Pdf.Devices.Resolution(900)).Process(dc, i, i, tiffFileName);
+                                    using (Document pageDoc = new Document())
                                     {
-                                        using (Aspose.Pdf.Page pdfPage = dc2.Pages.Add())
+                                        using (Aspose.Pdf.Page pdfPage = pageDoc.Pages.Add())
                                         {
-                                            using (FileStream fstream = new FileStream(nname, FileMode.Open, FileAccess.Read))
+                                            using (FileStream fstream = new FileStream(tiffFileName, FileMode.Open, FileAccess.Read))
                                             {
                                                 // Create byte array to copy image bytes
                                                 byte[] bytes = new byte[fstream.Length];
@@ -338,8 +338,8 @@ namespace CEActZoneRemoval.Legacy
                                                             tPageHeight = PageSize.A2.Height;
                                                             tPageWidth = PageSize.A2.Width;
                                                         }
-                                                        dc2.PageInfo.Height = tPageHeight;
-                                                        dc2.PageInfo.Width = tPageWidth;
+                                                        pageDoc.PageInfo.Height = tPageHeight;
+                                                        pageDoc.PageInfo.Width = tPageWidth;
                                                         if (height > tPageHeight)
                                                         {
                                                             width = (width / height) * tPageHeight;
@@ -354,22 +354,22 @@ namespace CEActZoneRemoval.Legacy
                                                         pdfPage.PageInfo.Height = tPageHeight;
                                                         pdfPage.Paragraphs.Add(imageObj);
                                                         imageObj.ImageStream = mStream;
-                                                        dc2.Save(medium.FileName + "_" + i.ToString() + ".pdf");
+                                                        pageDoc.Save(medium.FileName + "_" + i.ToString() + ".pdf");
                                                     }
                                                     mStream.Close();
                                                 }
                                             }
-                                            File.Delete(nname);
+                                            File.Delete(tiffFileName);
                                         }
                                         dict.Add(i - 1, medium.FileName + "_" + i.ToString() + ".pdf");
                                     }
                                 }
                                 else
                                 {
-                                    using (Document dc2 = new Document())
+                                    using (Document pageDoc = new Document())
                                     {
-                                        dc2.Pages.Add(dc.Pages[i]);
-                                        dc2.Save(medium.FileName + "_" + i.ToString() + ".pdf");
+                                        pageDoc.Pages.Add(dc.Pages[i]);
+                                        pageDoc.Save(medium.FileName + "_" + i.ToString() + ".pdf");
                                         dict.Add(i - 1, medium.FileName + "_" + i.ToString() + ".pdf");
                                     }
                                 }
@@ -383,9 +383,9 @@ namespace CEActZoneRemoval.Legacy
                             List<RemovalZone> localzones = new List<RemovalZone>();
                             foreach (RemovalZone r in zones.Where(p => p.Line.PageIndex == kv.Key))
                             {
-                                RemovalZone r2 = ObjectCopier.Clone(r);
-                                r2.Line.PageIndex = 0;
-                                localzones.Add(r2);
+                                RemovalZone localZone = ObjectCopier.Clone(r);
+                                localZone.Line.PageIndex = 0;
+                                localzones.Add(localZone);
                             }
                             if (localzones.Count > 0)
                             {
@@ -401,9 +401,9 @@ namespace CEActZoneRemoval.Legacy
                                 for (int i = 1; i < dict.Count; i++)
                                 {
                                     progress?.Report(new ProgressMessage("Adding file: " + Path.GetFileName(dict[i]), processId, ProgressTypes.Notice));
-                                    Document dc2 = new Document(dict[i]);
-                                    extraDocs.Add(dc2);
-                                    outputDC.Pages.Add(dc2.Pages);
+                                    Document extraDoc = new Document(dict[i]);
+                                    extraDocs.Add(extraDoc);
+                                    outputDC.Pages.Add(extraDoc.Pages);
                                 }
                                 outputDC.Save(tmpName);
                             }
@@ -442,32 +442,27 @@ namespace CEActZoneRemoval.Legacy
                                     bool isPercent = rz.Left <= 1 && rz.Top <= 1 && rz.Width <= 1 && rz.Height <= 1;
 
                                     
-                                    double left = isPercent ? Math.Max(rz.Left, 0) : Math.Max(rz.Left, 0);
-                                    double top = isPercent ? Math.Max(rz.Top, 0) : Math.Max(rz.Top, 0);
-                                    double width2 = isPercent ? rz.Width : rz.Width;
-                                    double height2 = isPercent ? rz.Height : rz.Height;
+                                    double left = Math.Max(rz.Left, 0);
+                                    double top = Math.Max(rz.Top, 0);
+                                    double zoneWidth = rz.Width;
+                                    double zoneHeight = rz.Height;
 
                                     if (isPercent)
                                     {
-                                        left = Math.Max(rz.Left, 0d);
-                                        top = Math.Max(rz.Top, 0d);
-                                        width2 = rz.Width;
-                                        height2 = rz.Height;
-
-                                        height2 = Math.Min(height2, 1-top);
-                                        width2 = Math.Min(width2, 1-left);
+                                        zoneHeight = Math.Min(zoneHeight, 1-top);
+                                        zoneWidth = Math.Min(zoneWidth, 1-left);
                                     }
                                     else
                                     {
-                                        height2 = Math.Min(height2, 100 - top)/100;
-                                        width2 = Math.Min(width2, 100 - left)/100;
+                                        zoneHeight = Math.Min(zoneHeight, 100 - top)/100;
+                                        zoneWidth = Math.Min(zoneWidth, 100 - left)/100;
                                         left /= 100;
                                         top /= 100;
                                     }
 
                                     double llx = (width * (left));
-                                    double lly = (height * (1 - top - height2));
-                                    double urx = (width * (left + width2));
+                                    double lly = (height * (1 - top - zoneHeight));
+                                    double urx = (width * (left + zoneWidth));
                                     double ury = (height * (1 - top));
 
                                     if (!string.IsNullOrWhiteSpace(rz.Text))
@@ -509,7 +504,6 @@ namespace CEActZoneRemoval.Legacy
                                 int index = 0;
                                 if (settings.ZoneRemovalMode != ZoneRemovalModes.MarkOnlyLegacy || isZoneSelectionPreview)
                                 {
-                                    index = 0;
                                     foreach (var z in marktozones.Where(p => p.PageIndex == (pageIndex + 1)))
                                     {
                                         index++;
@@ -523,38 +517,36 @@ namespace CEActZoneRemoval.Legacy
                                         stamp.XIndent = z.Llx + 2;
                                         stamp.YIndent = Math.Max(z.Lly + 1, z.Ury - 5 - 2);
 
-                                        TextStamp ts = stamp;
-
                                         int ps = 5;
-                                        if (font.MeasureString(z.Text, ps) > (ts.Width) || ts.Height < 4)
+                                        if (font.MeasureString(z.Text, ps) > (stamp.Width) || stamp.Height < 4)
                                         {
-                                            ts.Scale = true;
-                                            if (ts.Height < 2)
+                                            stamp.Scale = true;
+                                            if (stamp.Height < 2)
                                             {
-                                                ts.Width = ts.Width / 2;
+                                                stamp.Width = stamp.Width / 2;
                                             }
                                         }
 
-                                        if (ts.Height > 1)
+                                        if (stamp.Height > 1)
                                         {
-                                            ts.TextState.Font = FontRepository.FindFont("Arial");
-                                            ts.TextState.FontSize = ps;
+                                            stamp.TextState.Font = FontRepository.FindFont("Arial");
+                                            stamp.TextState.FontSize = ps;
                                             if (settings.ZoneRemovalMode != ZoneRemovalModes.MarkOnlyLegacy)
                                             {
-                                                ts.TextState.ForegroundColor = GetAsposeColor(settings.TextColor);
+                                                stamp.TextState.ForegroundColor = GetAsposeColor(settings.TextColor);
                                             }else
                                             { 
                                                 if(isZoneSelectionPreview)
                                                 {
-                                                    ts.TextState.BackgroundColor = GetAsposeColor(settings.BorderColor);
-                                                    ts.YIndent += 8;
-                                                    ts.XIndent -= 3;
-                                                    ts.TextState.ForegroundColor = Color.White;
+                                                    stamp.TextState.BackgroundColor = GetAsposeColor(settings.BorderColor);
+                                                    stamp.YIndent += 8;
+                                                    stamp.XIndent -= 3;
+                                                    stamp.TextState.ForegroundColor = Color.White;
                                                 }
                                                 
                                             }
                                            
-                                            page.AddStamp(ts);
+                                            page.AddStamp(stamp);
                                         }
                                     }
                                 }
@@ -628,16 +620,16 @@ namespace CEActZoneRemoval.Legacy
                             {
                                 if (dc.Pages[i].Rotate != Rotation.None)
                                 {
-                                    string nname = medium.FileName + "_" + i.ToString() + ".tif";
+                                    string tiffFileName = medium.FileName + "_" + i.ToString() + ".tif";
                                     Aspose.Pdf.Devices.TiffSettings ts = new Aspose.Pdf.Devices.TiffSettings()
                                     {                                   
                                     };
-                                    new Aspose.Pdf.Devices.TiffDevice(new Aspose.Pdf.Devices.Resolution(900)).Process(dc, i, i, nname);
-                                    using(Document dc2 = new Document())
+                                    new Aspose.Pdf.Devices.TiffDevice(new Aspose.Pdf.Devices.Resolution(900)).Process(dc, i, i, tiffFileName);
+                                    using(Document pageDoc = new Document())
                                     {
-                                        using (Aspose.Pdf.Page pdfPage = dc2.Pages.Add())
+                                        using (Aspose.Pdf.Page pdfPage = pageDoc.Pages.Add())
                                         {
-                                            using (FileStream fstream = new FileStream(nname, FileMode.Open, FileAccess.Read))
+                                            using (FileStream fstream = new FileStream(tiffFileName, FileMode.Open, FileAccess.Read))
                                             {
                                                 // Create byte array to copy image bytes
                                                 byte[] bytes = new byte[fstream.Length];
@@ -670,8 +662,8 @@ namespace CEActZoneRemoval.Legacy
                                                             tPageHeight = PageSize.A2.Height;
                                                             tPageWidth = PageSize.A2.Width;
                                                         }
-                                                        dc2.PageInfo.Height = tPageHeight;
-                                                        dc2.PageInfo.Width = tPageWidth;
+                                                        pageDoc.PageInfo.Height = tPageHeight;
+                                                        pageDoc.PageInfo.Width = tPageWidth;
                                                         if (height > tPageHeight)
                                                         {
                                                             width = (width / height) * tPageHeight;
@@ -686,22 +678,22 @@ namespace CEActZoneRemoval.Legacy
                                                         pdfPage.PageInfo.Height = tPageHeight;
                                                         pdfPage.Paragraphs.Add(imageObj);
                                                         imageObj.ImageStream = mStream;
-                                                        dc2.Save(medium.FileName + "_" + i.ToString() + ".pdf");
+                                                        pageDoc.Save(medium.FileName + "_" + i.ToString() + ".pdf");
                                                     }
                                                     mStream.Close();
                                                 }
                                             }
-                                            File.Delete(nname);
+                                            File.Delete(tiffFileName);
                                         }
                                         dict.Add(i - 1, medium.FileName + "_" + i.ToString() + ".pdf");                                     
                                     }                               
                                 }
                                 else
                                 {
-                                    using (Document dc2 = new Document())
+                                    using (Document pageDoc = new Document())
                                     {
-                                        dc2.Pages.Add(dc.Pages[i]);
-                                        dc2.Save(medium.FileName + "_" + i.ToString() + ".pdf");
+                                        pageDoc.Pages.Add(dc.Pages[i]);
+                                        pageDoc.Save(medium.FileName + "_" + i.ToString() + ".pdf");
                                         dict.Add(i-1, medium.FileName + "_" + i.ToString() + ".pdf");
                                     }
                                 }
@@ -716,9 +708,9 @@ namespace CEActZoneRemoval.Legacy
                             List<RemovalZone> localzones = new List<RemovalZone>();
                             foreach (RemovalZone r in zones.Where(p => p.Line.PageIndex == kv.Key))
                             {
-                                RemovalZone r2 = ObjectCopier.Clone(r);
-                                r2.Line.PageIndex = 0;
-                                localzones.Add(r2);
+                                RemovalZone localZone = ObjectCopier.Clone(r);
+                                localZone.Line.PageIndex = 0;
+                                localzones.Add(localZone);
                             }
                             if (localzones.Count > 0)
                             {
@@ -734,9 +726,9 @@ namespace CEActZoneRemoval.Legacy
                                 for (int i = 1; i < dict.Count; i++)
                                 {
                                     progress.Report(new ProgressMessage("Adding file: " + Path.GetFileName(dict[i]), processId, ProgressTypes.Notice));
-                                    Document dc2 = new Document(dict[i]);
-                                    extraDocs.Add(dc2);                                
-                                    outputDC.Pages.Add(dc2.Pages);
+                                    Document extraDoc = new Document(dict[i]);
+                                    extraDocs.Add(extraDoc);                                
+                                    outputDC.Pages.Add(extraDoc.Pages);
                                 }
                                 progress.Report(new ProgressMessage("Saving merged file", processId, ProgressTypes.Notice));
                                 outputDC.Save(tmpName);
@@ -771,7 +763,7 @@ namespace CEActZoneRemoval.Legacy
                                     throw new Exception("Page rotation is not implemented");
                                 }
 
-                                List<Rectangle> lengthCoordinates = new List<Rectangle>();
+                                List<Rectangle> imageRegions = new List<Rectangle>();
 
                                 bool hasPageText = settings.ZoneRemovalMode != ZoneRemovalModes.MarkOnlyLegacy && HasPageText(ref absorber,dc.Pages[iPage + 1]);
 
@@ -782,7 +774,7 @@ namespace CEActZoneRemoval.Legacy
                                         if (hasPageText)
                                         {
                                             progress.Report(new ProgressMessage($"Page {Path.GetFileName(medium.FileName)} - {iPage} has a text layer", processId, ProgressTypes.Notice));
-                                            lengthCoordinates = GetPageImageRegions(ref imageAbsorber,dc.Pages[iPage + 1]);
+                                            imageRegions = GetPageImageRegions(ref imageAbsorber,dc.Pages[iPage + 1]);
                                         }
                                     }
                                 }
@@ -795,32 +787,27 @@ namespace CEActZoneRemoval.Legacy
                                     bool isPercent = rz.Left <= 1 && rz.Top <= 1 && rz.Width <= 1 && rz.Height <= 1;
 
                                     
-                                    double left = isPercent ? Math.Max(rz.Left, 0) : Math.Max(rz.Left, 0);
-                                    double top = isPercent ? Math.Max(rz.Top, 0) : Math.Max(rz.Top, 0);
-                                    double width2 = isPercent ? rz.Width : rz.Width;
-                                    double height2 = isPercent ? rz.Height : rz.Height;
+                                    double left = Math.Max(rz.Left, 0);
+                                    double top = Math.Max(rz.Top, 0);
+                                    double zoneWidth = rz.Width;
+                                    double zoneHeight = rz.Height;
 
                                     if (isPercent)
                                     {
-                                        left = Math.Max(rz.Left, 0d);
-                                        top = Math.Max(rz.Top, 0d);
-                                        width2 = rz.Width;
-                                        height2 = rz.Height;
-
-                                        height2 = Math.Min(height2, 1-top);
-                                        width2 = Math.Min(width2, 1-left);
+                                        zoneHeight = Math.Min(zoneHeight, 1-top);
+                                        zoneWidth = Math.Min(zoneWidth, 1-left);
                                     }
                                     else
                                     {
-                                        height2 = Math.Min(height2, 100 - top)/100;
-                                        width2 = Math.Min(width2, 100 - left)/100;
+                                        zoneHeight = Math.Min(zoneHeight, 100 - top)/100;
+                                        zoneWidth = Math.Min(zoneWidth, 100 - left)/100;
                                         left /= 100;
                                         top /= 100;
                                     }
 
                                     double llx = (width * (left));
-                                    double lly = (height * (1 - top - height2));
-                                    double urx = (width * (left + width2));
+                                    double lly = (height * (1 - top - zoneHeight));
+                                    double urx = (width * (left + zoneWidth));
                                     double ury = (height * (1 - top));
 
                                     if (!string.IsNullOrWhiteSpace(rz.Text))
@@ -843,9 +830,9 @@ namespace CEActZoneRemoval.Legacy
 
                                         if (!medium.IsGenerated & hasPageText && !z.IsPreventZoneShrinking)
                                         {
-                                            foreach (var p in lengthCoordinates)
+                                            foreach (var imageRegion in imageRegions)
                                             {
-                                                if (redarea.IsIntersect(p)|| (redarea.LLX <= p.URX && redarea.URX >= p.LLX && redarea.URY >= p.LLY && redarea.LLY <= p.URY))
+                                                if (redarea.IsIntersect(imageRegion)|| (redarea.LLX <= imageRegion.URX && redarea.URX >= imageRegion.LLX && redarea.URY >= imageRegion.LLY && redarea.LLY <= imageRegion.URY))
                                                 {
                                                     intersectionExists = true;
                                                     break;
@@ -877,8 +864,7 @@ namespace CEActZoneRemoval.Legacy
                                         ann.BorderColor = settings.BorderColor != ZoneRemovalColors.None ? GetAsposeColor(settings.BorderColor) : GetAsposeColor(settings.FillColor);
                                         ann.Color = GetAsposeColor(settings.TextColor);
                                         ann.TextAlignment = HorizontalAlignment.Left;
-                                        var annotation = ann;
-                                        dc.Pages[iPage + 1].Annotations.Add(annotation);
+                                        dc.Pages[iPage + 1].Annotations.Add(ann);
                                     }
                                     else
                                     {
@@ -924,12 +910,11 @@ namespace CEActZoneRemoval.Legacy
                                                 {
                                                     if (settings.FillColor != settings.BorderColor && settings.BorderColor != ZoneRemovalColors.None)
                                                     {
-                                                        SquareAnnotation ann1 = new SquareAnnotation(page, pageAnnot.Rect);
-                                                        ann1.Color = GetAsposeColor(settings.BorderColor);
-                                                        ann1.Opacity = 0;
-                                                        var line = ann1;
-                                                        line.Border = new Border(line) { Width = 1 };
-                                                        page.Annotations.Add(line);
+                                                        SquareAnnotation borderAnnotation = new SquareAnnotation(page, pageAnnot.Rect);
+                                                        borderAnnotation.Color = GetAsposeColor(settings.BorderColor);
+                                                        borderAnnotation.Opacity = 0;
+                                                        borderAnnotation.Border = new Border(borderAnnotation) { Width = 1 };
+                                                        page.Annotations.Add(borderAnnotation);
                                                     }
                                                 }
                                             }
@@ -943,20 +928,20 @@ namespace CEActZoneRemoval.Legacy
                                            
                                             for (int i = 1; i <= absorber.TextFragments.Count; i++)
                                             {
-                                                var t1 = absorber.TextFragments[i];
+                                                var fragment = absorber.TextFragments[i];
                                                 TextFragment replace = places.FirstOrDefault(p =>
                                                 {
-                                                    return (int)p.Position.YIndent == (int)t1.Position.YIndent && (int)p.Position.XIndent == (int)t1.Position.XIndent && p.Page == t1.Page && p.Text.Equals(t1.Text);
+                                                    return (int)p.Position.YIndent == (int)fragment.Position.YIndent && (int)p.Position.XIndent == (int)fragment.Position.XIndent && p.Page == fragment.Page && p.Text.Equals(fragment.Text);
                                                 });
 
                                                 if (replace == null)
                                                 {
-                                                    List<TextFragment> others = places.Where(p => (int)p.Position.YIndent == (int)t1.Position.YIndent  && p.Text.Equals(t1.Text) && p.Page == t1.Page).ToList();
+                                                    List<TextFragment> others = places.Where(p => (int)p.Position.YIndent == (int)fragment.Position.YIndent  && p.Text.Equals(fragment.Text) && p.Page == fragment.Page).ToList();
 
                                                     bool foundreplace = false;
                                                     foreach (var f in others)
                                                     {
-                                                        int diff = Math.Abs(((int)f.Position.XIndent) - (int)t1.Position.XIndent);
+                                                        int diff = Math.Abs(((int)f.Position.XIndent) - (int)fragment.Position.XIndent);
                                                         if (diff == 0)
                                                         {
                                                             foundreplace = true;
@@ -965,7 +950,7 @@ namespace CEActZoneRemoval.Legacy
                                                         {
                                                             if(diff >1 && diff < 4)
                                                             {
-                                                                t1.Position = f.Position;
+                                                                fragment.Position = f.Position;
                                                             }
                                                             places.Remove(f);
                                                             foundreplace = true;
@@ -978,11 +963,11 @@ namespace CEActZoneRemoval.Legacy
                                                     {
                                                         replace = places.FirstOrDefault(p =>
                                                         {
-                                                            return (int)p.Position.YIndent == (int)t1.Position.YIndent && (int)p.Position.XIndent>(int)t1.Position.XIndent && p.Page == t1.Page && p.Text.Equals(t1.Text);
+                                                            return (int)p.Position.YIndent == (int)fragment.Position.YIndent && (int)p.Position.XIndent>(int)fragment.Position.XIndent && p.Page == fragment.Page && p.Text.Equals(fragment.Text);
                                                         });
                                                         if (replace != null)
                                                         {
-                                                            t1.Position = replace.Position;
+                                                            fragment.Position = replace.Position;
                                                             foundreplace = true;
                                                         }
                                                     }
@@ -991,7 +976,7 @@ namespace CEActZoneRemoval.Legacy
                                                     {
                                                         List<TextFragment> missing = absorber.TextFragments.Where(p =>
                                                         {
-                                                            return (p.Text.Contains("f")) && (int)p.Position.YIndent == (int)t1.Position.YIndent && p.Page == t1.Page && ((int)p.Position.XIndent != (int)t1.Position.XIndent);
+                                                            return (p.Text.Contains("f")) && (int)p.Position.YIndent == (int)fragment.Position.YIndent && p.Page == fragment.Page && ((int)p.Position.XIndent != (int)fragment.Position.XIndent);
                                                         }).ToList();
 
                                
@@ -1051,33 +1036,30 @@ namespace CEActZoneRemoval.Legacy
 
                                         if (settings.ZoneRemovalMode != ZoneRemovalModes.MarkOnlyLegacy)
                                         {
-                                            SquareAnnotation ann1 = new SquareAnnotation(page, new Aspose.Pdf.Rectangle(z.Llx - 1, z.Lly - 1, z.Urx + 1, z.Ury + 1, true));
+                                            SquareAnnotation fillAnnotation = new SquareAnnotation(page, new Aspose.Pdf.Rectangle(z.Llx - 1, z.Lly - 1, z.Urx + 1, z.Ury + 1, true));
                                         
-                                            ann1.Color = GetAsposeColor(settings.FillColor);
-                                            ann1.InteriorColor = GetAsposeColor(settings.FillColor);
-                                            var line = ann1;
-                                            line.Border = new Border(line) { Width = 1 };
-                                            page.Annotations.Add(line);
+                                            fillAnnotation.Color = GetAsposeColor(settings.FillColor);
+                                            fillAnnotation.InteriorColor = GetAsposeColor(settings.FillColor);
+                                            fillAnnotation.Border = new Border(fillAnnotation) { Width = 1 };
+                                            page.Annotations.Add(fillAnnotation);
                                             if (settings.FillColor != settings.BorderColor && settings.BorderColor != ZoneRemovalColors.None)
                                             {
-                                                SquareAnnotation ann2 = new SquareAnnotation(page, new Aspose.Pdf.Rectangle(z.Llx - 1, z.Lly - 1, z.Urx + 1, z.Ury + 1, true));
-                                                ann2.Color = GetAsposeColor(settings.BorderColor);
-                                                ann2.Opacity = 0;
-                                                var l2 =ann2; 
-                                                l2.Border = new Border(l2) { Width = 1 };
-                                                page.Annotations.Add(l2);
+                                                SquareAnnotation borderAnnotation = new SquareAnnotation(page, new Aspose.Pdf.Rectangle(z.Llx - 1, z.Lly - 1, z.Urx + 1, z.Ury + 1, true));
+                                                borderAnnotation.Color = GetAsposeColor(settings.BorderColor);
+                                                borderAnnotation.Opacity = 0;
+                                                borderAnnotation.Border = new Border(borderAnnotation) { Width = 1 };
+                                                page.Annotations.Add(borderAnnotation);
                                             }
                                         }
                                         else
                                         {
-                                            SquareAnnotation ann1 = new SquareAnnotation(page, new Aspose.Pdf.Rectangle(z.Llx - 2, z.Lly - 1, z.Urx + 2, z.Ury + 2, true));
+                                            SquareAnnotation borderAnnotation = new SquareAnnotation(page, new Aspose.Pdf.Rectangle(z.Llx - 2, z.Lly - 1, z.Urx + 2, z.Ury + 2, true));
                                             
                                             
-                                                ann1.Color = GetAsposeColor(settings.BorderColor);
-                                            ann1.Opacity = 0;
-                                                var line = ann1;
-                                            line.Border = new Border(line) { Width = 1 };
-                                            page.Annotations.Add(line);
+                                                borderAnnotation.Color = GetAsposeColor(settings.BorderColor);
+                                            borderAnnotation.Opacity = 0;
+                                            borderAnnotation.Border = new Border(borderAnnotation) { Width = 1 };
+                                            page.Annotations.Add(borderAnnotation);
                                         }
                                     }
                                     page.Flatten();
@@ -1099,23 +1081,21 @@ namespace CEActZoneRemoval.Legacy
                                             stamp.XIndent = z.Llx + 1;
                                             stamp.YIndent = Math.Max(z.Lly+1, z.Ury - 5 - 2);
 
-                                            TextStamp ts = stamp;
-
-                                            if (font.MeasureString(z.Text, 5) > (ts.Width) || ts.Height < 4)
+                                            if (font.MeasureString(z.Text, 5) > (stamp.Width) || stamp.Height < 4)
                                             {
-                                                ts.Scale = true;
-                                                if (ts.Height < 2)
+                                                stamp.Scale = true;
+                                                if (stamp.Height < 2)
                                                 {
-                                                    ts.Width = ts.Width / 2;
+                                                    stamp.Width = stamp.Width / 2;
                                                 }
                                             }
 
-                                            if (ts.Height > 1)
+                                            if (stamp.Height > 1)
                                             {
-                                                ts.TextState.Font = FontRepository.FindFont("Arial");
-                                                ts.TextState.FontSize = 5;
-                                                ts.TextState.ForegroundColor = GetAsposeColor(settings.TextColor);
-                                                page.AddStamp(ts);
+                                                stamp.TextState.Font = FontRepository.FindFont("Arial");
+                                                stamp.TextState.FontSize = 5;
+                                                stamp.TextState.ForegroundColor = GetAsposeColor(settings.TextColor);
+                                                page.AddStamp(stamp);
                                             }
                                         }
                                     }
@@ -1127,18 +1107,18 @@ namespace CEActZoneRemoval.Legacy
                                 }
                                 if (foundfontmiss)
                                 {
-                                    var b = dc.PdfFormat;
+                                    var originalFormat = dc.PdfFormat;
                                     try
                                     {
                                         if (dc.Convert(medium.FileName + "_log1.xml", PdfFormat.PDF_A_3U, ConvertErrorAction.Delete) == false)
                                         {
-                                            dc.Convert(medium.FileName + "_log2.xml", b, Aspose.Pdf.ConvertErrorAction.Delete);
+                                            dc.Convert(medium.FileName + "_log2.xml", originalFormat, Aspose.Pdf.ConvertErrorAction.Delete);
                                         }
                                     }
                                     catch (Exception ex)
                                     {
                                         progress.Report(new ProgressMessage("Failed to save '" + medium.FileName + "' as PDF/A-3u", processId,ProgressTypes.Error));
-                                        dc.Convert(medium.FileName + "_log3.xml", b, Aspose.Pdf.ConvertErrorAction.Delete);
+                                        dc.Convert(medium.FileName + "_log3.xml", originalFormat, Aspose.Pdf.ConvertErrorAction.Delete);
                                     }
                                 }
 
@@ -1218,16 +1198,8 @@ namespace CEActZoneRemoval.Legacy
                     {
                         double left = rz.Left;
                         double top = rz.Top;
-                        double width2 = rz.Width;
-                        double height2 = rz.Height;
-
-                        if (rz.Width < 1 && rz.Height < 1)
-                        {
-                            left = rz.Left;
-                            top = rz.Top;
-                            width2 = rz.Width;
-                            height2 = rz.Height;
-                        }
+                        double zoneWidth = rz.Width;
+                        double zoneHeight = rz.Height;
 
                         var outlineStyle = new DrawableStrokeColor(new MagickColor(settings.BorderColor.ToString()));
                         var outlineWidth = new DrawableStrokeWidth(3);
@@ -1239,16 +1211,16 @@ namespace CEActZoneRemoval.Legacy
                             rectangle = new DrawableRectangle(
                                             (int)(image.Width * left),
                                             (int)(image.Height * top),
-                                            (int)(image.Width * (left + width2)),
-                                            (int)(image.Height * (top + height2)));
+                                            (int)(image.Width * (left + zoneWidth)),
+                                            (int)(image.Height * (top + zoneHeight)));
                         }
                         else
                         {
                             rectangle = new DrawableRectangle(
                                             (int)(image.Width * left / 100.0),
                                             (int)(image.Height * top / 100.0),
-                                            (int)(image.Width * (left + width2) / 100.0),
-                                            (int)(image.Height * (top + height2) / 100.0));
+                                            (int)(image.Width * (left + zoneWidth) / 100.0),
+                                            (int)(image.Height * (top + zoneHeight) / 100.0));
                         }
 
                         image.Draw(
@@ -1263,9 +1235,9 @@ namespace CEActZoneRemoval.Legacy
             }
             using (var images = new MagickImageCollection())
             {
-                foreach (var ts in lFilenames)
+                foreach (var frameFileName in lFilenames)
                 {
-                    images.Add(new MagickImage(ts));
+                    images.Add(new MagickImage(frameFileName));
                 }
                 images.Write(tmpName);
                 foreach (IMagickImage<byte> d in images)
@@ -1304,7 +1276,7 @@ namespace CEActZoneRemoval.Legacy
                         return (null, true);
                     }
 
-                    List<Rectangle> lengthCoordinates = new List<Rectangle>();
+                    List<Rectangle> imageRegions = new List<Rectangle>();
 
                     bool hasPageText = HasPageText(ref absorber, dc.Pages[iPage + 1]);
 
@@ -1313,7 +1285,7 @@ namespace CEActZoneRemoval.Legacy
                         if (hasPageText)
                         {
                             this.progress.Report(new ProgressMessage($"Page {Path.GetFileName(medium.FileName)} - {iPage} has a text layer", processId, ProgressTypes.Notice));
-                            lengthCoordinates = GetPageImageRegions(dc.Pages[iPage + 1]);
+                            imageRegions = GetPageImageRegions(dc.Pages[iPage + 1]);
                         }
                     }
 
@@ -1327,73 +1299,68 @@ namespace CEActZoneRemoval.Legacy
                         bool isPercent = rz.Left <= 1 && rz.Top <= 1 && rz.Width <= 1 && rz.Height <= 1;
 
 
-                        double left = isPercent ? Math.Max(rz.Left, 0) : Math.Max(rz.Left, 0);
-                        double top = isPercent ? Math.Max(rz.Top, 0) : Math.Max(rz.Top, 0);
-                        double width2 = isPercent ? rz.Width : rz.Width;
-                        double height2 = isPercent ? rz.Height : rz.Height;
+                        double left = Math.Max(rz.Left, 0);
+                        double top = Math.Max(rz.Top, 0);
+                        double zoneWidth = rz.Width;
+                        double zoneHeight = rz.Height;
 
                         if (isPercent)
                         {
-                            left = Math.Max(rz.Left, 0d);
-                            top = Math.Max(rz.Top, 0d);
-                            width2 = rz.Width;
-                            height2 = rz.Height;
-
-                            height2 = Math.Min(height2, 1 - top);
-                            width2 = Math.Min(width2, 1 - left);
+                            zoneHeight = Math.Min(zoneHeight, 1 - top);
+                            zoneWidth = Math.Min(zoneWidth, 1 - left);
                         }
                         else
                         {
-                            height2 = Math.Min(height2, 100 - top) / 100;
-                            width2 = Math.Min(width2, 100 - left) / 100;
+                            zoneHeight = Math.Min(zoneHeight, 100 - top) / 100;
+                            zoneWidth = Math.Min(zoneWidth, 100 - left) / 100;
                             left /= 100;
                             top /= 100;
                         }
 
                         double llx = (width * (left));
-                        double lly = (height * (1 - top - height2));
-                        double urx = (width * (left + width2));
+                        double lly = (height * (1 - top - zoneHeight));
+                        double urx = (width * (left + zoneWidth));
                         double ury = (height * (1 - top));
 
                         Aspose.Pdf.Rectangle lengthfinderzone = new Aspose.Pdf.Rectangle(llx, lly, urx, ury, true);
                         
 
-                        OctoboxLocation preventZoneShrinkOption = new OctoboxLocation()
+                        OctoboxLocation location = new OctoboxLocation()
                         {
                             Text = rz.Text,
                             PageNumber = iPage + 1,
                             Top = top,
                             Left = left,
-                            Width = width2,
-                            Height = height2,
+                            Width = zoneWidth,
+                            Height = zoneHeight,
                             ShrinkZone = false
                         };
 
-                        if (preventZoneShrinkOption.ShrinkZone)
+                        if (location.ShrinkZone)
                         {
                             int offset = 3;
-                            var searchPdfFragments = SearchPageText(ref absorber, dc.Pages[preventZoneShrinkOption.PageNumber], string.Join(" ", z.Line.Words.Select(p => p.Text)));
+                            var searchPdfFragments = SearchPageText(ref absorber, dc.Pages[location.PageNumber], string.Join(" ", z.Line.Words.Select(p => p.Text)));
                             bool found = false;
-                            foreach (var e in searchPdfFragments)
+                            foreach (var fragment in searchPdfFragments)
                             {
-                                if ((llx + offset >= e.Rectangle.LLX && llx - offset <= e.Rectangle.LLX && lly + offset >= e.Rectangle.LLY && lly - offset <= e.Rectangle.LLY))
+                                if ((llx + offset >= fragment.Rectangle.LLX && llx - offset <= fragment.Rectangle.LLX && lly + offset >= fragment.Rectangle.LLY && lly - offset <= fragment.Rectangle.LLY))
                                 {
-                                    double left_ = preventZoneShrinkOption.Left;
-                                    double width_ = preventZoneShrinkOption.Width;
+                                    double left_ = location.Left;
+                                    double width_ = location.Width;
 
                                     found = true;
-                                    if (!(Math.Abs(width_ - preventZoneShrinkOption.Width) > preventZoneShrinkOption.Height * 4 || Math.Abs(left_ - preventZoneShrinkOption.Left) > preventZoneShrinkOption.Height * 4))
+                                    if (!(Math.Abs(width_ - location.Width) > location.Height * 4 || Math.Abs(left_ - location.Left) > location.Height * 4))
                                         {
-                                            preventZoneShrinkOption.Left = ((double)e.Rectangle.LLX / width);
-                                            preventZoneShrinkOption.Width = ((double)e.Rectangle.Width / width);
-                                            preventZoneShrinkOption.Height = preventZoneShrinkOption.Height / 2;
+                                            location.Left = (fragment.Rectangle.LLX / width);
+                                            location.Width = (fragment.Rectangle.Width / width);
+                                            location.Height = location.Height / 2;
                                         
                                     }
                                 }
                             }
                         }
  
-                        locations.Add(preventZoneShrinkOption);
+                        locations.Add(location);
                     }
                 }
             }
@@ -1454,11 +1421,7 @@ namespace CEActZoneRemoval.Legacy
                         foreach (var f in diffs.OrderByDescending(p => p.RectAfter.URY).ThenByDescending(p=>p.RectBefore.LLX))
                         { 
                             var rect1 = f.RectBefore;
-                            if ((int)rect1.LLY == 406 && f.PageIndex == 0)
-                            {
-                                f.Fragment.Position = new Position(rect1.LLX, rect1.LLY);
-                            }else
-                                f.Fragment.Position = new Position(rect1.LLX, rect1.LLY);
+                            f.Fragment.Position = new Position(rect1.LLX, rect1.LLY);
                         }
                     }
 
