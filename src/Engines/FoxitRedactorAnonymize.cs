@@ -150,11 +150,6 @@ namespace CEActZoneRemoval.Engines
 
                                             if (isRelativeCoordinateSystem)
                                             {
-                                                lineLeft = Math.Max(line.Left, 0D);
-                                                lineTop = Math.Max(line.Top, 0D);
-                                                lineWidth = line.Width;
-                                                lineHeight = line.Height;
-
                                                 lineHeight = Math.Min(lineHeight, 1D - lineTop);
                                                 lineWidth = Math.Min(lineWidth, 1D - lineLeft);
                                             }
@@ -180,7 +175,7 @@ namespace CEActZoneRemoval.Engines
                                             // and by a fifth of it above and below; for left 100,
                                             // right 200, top 500, bottom 510 the search region
                                             // runs from x 90 to 210 and y 498 to 512.
-                                            RectF lastRect = new RectF((float)left - textHeight * widthExt, (float)top - textHeight * heightExt, (float)right + textHeight * widthExt, (float)bottom + textHeight * heightExt);
+                                            RectF searchRegion = new RectF((float)left - textHeight * widthExt, (float)top - textHeight * heightExt, (float)right + textHeight * widthExt, (float)bottom + textHeight * heightExt);
                                             RectFArray rect_array = new RectFArray();
 
                                             // Starts as the border colour; zones handled by the
@@ -218,7 +213,7 @@ namespace CEActZoneRemoval.Engines
                                                         RectFArray resultArray = ts.GetMatchRects();
                                                         for (int index = 0; index < resultArray.GetSize(); index++)
                                                         {
-                                                            if (IsRectWithinRegion(resultArray.GetAt(index), lastRect))
+                                                            if (IsRectWithinRegion(resultArray.GetAt(index), searchRegion))
                                                             {
                                                                 rect_array.InsertAt(rect_array.GetSize(), resultArray);
                                                                 found = true;
@@ -242,12 +237,12 @@ namespace CEActZoneRemoval.Engines
                                                         ts.SetPattern(zoneTextModified, false);
                                                         while (ts.FindNext())
                                                         {
-                                                            RectFArray resultArray2 = ts.GetMatchRects();
-                                                            for (int index = 0; index < resultArray2.GetSize(); index++)
+                                                            RectFArray resultArray = ts.GetMatchRects();
+                                                            for (int index = 0; index < resultArray.GetSize(); index++)
                                                             {
-                                                                if (IsRectWithinRegion(resultArray2.GetAt(index), lastRect))
+                                                                if (IsRectWithinRegion(resultArray.GetAt(index), searchRegion))
                                                                 {
-                                                                    rect_array.InsertAt(rect_array.GetSize(), resultArray2);
+                                                                    rect_array.InsertAt(rect_array.GetSize(), resultArray);
                                                                     found = true;
                                                                 }
                                                             }
@@ -296,7 +291,7 @@ namespace CEActZoneRemoval.Engines
                                                     // region; if it spills outside, the whole call fails
                                                     // with an exception rather than redacting a larger
                                                     // area.
-                                                    if (!IsRectWithinRegion(rect_array.GetAt(0), lastRect))
+                                                    if (!IsRectWithinRegion(rect_array.GetAt(0), searchRegion))
                                                     {
                                                         throw new Exception("RectArray > 1 on page " + iPage);
                                                     }
@@ -336,8 +331,7 @@ namespace CEActZoneRemoval.Engines
                                                 // The zone rectangle replaces the missing match, and
                                                 // isZoneResized false makes MarkRedactionAnnotations
                                                 // use the zone colour instead of white.
-                                                RectF pageBox = new RectF((float)left, (float)top, (float)right, (float)bottom);
-                                                rect_array.Add(pageBox);
+                                                rect_array.Add(new RectF((float)left, (float)top, (float)right, (float)bottom));
                                                 isZoneResized = false;
                                             }
 
@@ -352,14 +346,14 @@ namespace CEActZoneRemoval.Engines
                                                 // and no MCID is recorded.
                                                 GraphicsObject obj = pdfPage.GetGraphicsObjectAtRectangle(rect_array.GetAt(0), GraphicsObject.Type.e_TypeText);
                                                 long position = obj != null ? pdfPage.GetGraphicsObjectPosition(obj) : 0;
-                                                MarkedContent mc = obj?.GetTextObject().GetMarkedContent();
+                                                MarkedContent markedContent = obj?.GetTextObject().GetMarkedContent();
                                                 int? mcid = null;
-                                                if (mc != null && mc.GetItemCount() > 0)
+                                                if (markedContent != null && markedContent.GetItemCount() > 0)
                                                 {
                                                     // The first marked-content item's MCID identifies
                                                     // the span, and a span is stored once per page even
                                                     // when several zones fall inside it.
-                                                    mcid = mc.GetItemMCID(0);
+                                                    mcid = markedContent.GetItemMCID(0);
                                                     if (!markedContentTexts.Any(p => p.PageIndex == iPage && p.Mcid == mcid))
                                                     {
                                                         markedContentTexts.Add(new MarkedContentTexts
@@ -561,11 +555,11 @@ namespace CEActZoneRemoval.Engines
                     {
                         // Tagging is progressive: Continue is called until the state leaves
                         // e_ToBeContinued, whether it ends finished or with an error.
-                        Progressive progressive2 = taggedPdf.StartTagDocument(null);
+                        Progressive progressive = taggedPdf.StartTagDocument(null);
                         Progressive.State state = Progressive.State.e_ToBeContinued;
                         while (state == Progressive.State.e_ToBeContinued)
                         {
-                            state = progressive2.Continue();
+                            state = progressive.Continue();
                         }
                     }
 
@@ -786,24 +780,24 @@ namespace CEActZoneRemoval.Engines
         /// </summary>
         private void MarkRedactionAnnotations(foxit.addon.Redaction redaction, PDFPage page, RectFArray rect_array, ZoneRemovalColors boxColor, bool isZoneResized)
         {
-            using (Redact annot1 = redaction.MarkRedactAnnot(page, rect_array))
+            using (Redact redactAnnot = redaction.MarkRedactAnnot(page, rect_array))
             {
                 // Outside test mode, a zone whose text match was used is filled white, since the
                 // visible box and label are drawn later by the overlay; fallback zones and test
                 // mode use the zone colour.
                 if (_settings.ZoneRemovalMode != ZoneRemovalModes.FullRedactionTest && isZoneResized)
                 {
-                    annot1.SetFillColor((int)FoxitHelper.GetFoxitColor(ZoneRemovalColors.White));
-                    annot1.SetApplyFillColor((int)FoxitHelper.GetFoxitColor(ZoneRemovalColors.White));
+                    redactAnnot.SetFillColor((int)FoxitHelper.GetFoxitColor(ZoneRemovalColors.White));
+                    redactAnnot.SetApplyFillColor((int)FoxitHelper.GetFoxitColor(ZoneRemovalColors.White));
                 }
                 else
                 {
-                    annot1.SetFillColor((int)FoxitHelper.GetFoxitColor(boxColor));
-                    annot1.SetApplyFillColor((int)FoxitHelper.GetFoxitColor(boxColor));
+                    redactAnnot.SetFillColor((int)FoxitHelper.GetFoxitColor(boxColor));
+                    redactAnnot.SetApplyFillColor((int)FoxitHelper.GetFoxitColor(boxColor));
 
                 }
                 // Rebuilds the annotation's appearance so the colours just set are the ones shown.
-                annot1.ResetAppearanceStream();
+                redactAnnot.ResetAppearanceStream();
             }
         }
 
@@ -815,9 +809,9 @@ namespace CEActZoneRemoval.Engines
         /// </summary>
         private void SetIntermediateAnnotation(PDFPage pdfPage, float left, float bottom, float right, float top)
         {
-            using (Annot annot1 = pdfPage.AddAnnot(Annot.Type.e_Square, new RectF(left, bottom, right, top)))
+            using (Annot annot = pdfPage.AddAnnot(Annot.Type.e_Square, new RectF(left, bottom, right, top)))
             {
-                using (Square square = new Square(annot1))
+                using (Square square = new Square(annot))
                 {
                     square.SetFlags((int)Annot.Flags.e_FlagPrint);
                     square.SetBorderColor((int)FoxitHelper.GetFoxitColor(ZoneRemovalColors.Grey));
@@ -826,7 +820,7 @@ namespace CEActZoneRemoval.Engines
                     square.SetModifiedDateTime(FoxitHelper.GetLocalDateTime());
                     square.SetUniqueID(FoxitHelper.RandomUID());
                     square.ResetAppearanceStream();
-                    pdfPage.FlattenAnnot(annot1);
+                    pdfPage.FlattenAnnot(annot);
                 }
             }
         }
@@ -875,11 +869,11 @@ namespace CEActZoneRemoval.Engines
                         case Rotation.e_RotationUnknown:
                             // Starts at size 6 and decreases by 1 down to size 1; size 1 is used
                             // even when the text still does not fit.
-                            float X = 6f;
+                            float fontSize = 6f;
                             while (true)
                             {
                                 Font text_font = new Font(Font.StandardID.e_StdIDHelvetica);
-                                text_state.font_size = X;
+                                text_state.font_size = fontSize;
                                 text_state.font = text_font;
                                 text_state.textmode = TextState.Mode.e_ModeFill;
                                 obj.SetTextState(page, text_state, false, 400);
@@ -887,15 +881,15 @@ namespace CEActZoneRemoval.Engines
                                 textRect = obj.GetRect();
                                 textHeight = textRect.top - textRect.bottom;
                                 textWidth = textRect.right - textRect.left;
-                                if (X == 6f)
+                                if (fontSize == 6f)
                                 {
                                     baseTextHeight = textHeight;
                                 }
                                 // Below size 6, the allowed width grows by 6 minus the size, so at
                                 // size 4 the text may be 2 units wider than maxWidth.
-                                if ((textHeight <= maxHeight) && (textWidth <= (maxWidth + Math.Max(0f, 6f - X)))) break;
-                                if (X <= 1f) break;
-                                X--;
+                                if ((textHeight <= maxHeight) && (textWidth <= (maxWidth + Math.Max(0f, 6f - fontSize)))) break;
+                                if (fontSize <= 1f) break;
+                                fontSize--;
                             }
                             // Inserted before positioning, so GetRect above measures the text at
                             // the origin, and the transforms below move it into the box.
@@ -913,7 +907,7 @@ namespace CEActZoneRemoval.Engines
                                 case Rotation.e_Rotation0:
                                     // Text is inset by 1 unit from the left, or by only 0.1 at
                                     // sizes below 5 to gain width.
-                                    float newLeft = X < 5.0f ? left + 0.1f : left + 1.0f;
+                                    float newLeft = fontSize < 5.0f ? left + 0.1f : left + 1.0f;
                                     float newBottom = top - textHeight - 1.0f;
                                     // Normally the baseline sits one text height plus 1 below the
                                     // box top; a box touching the top 5% of the page and taller
@@ -923,7 +917,7 @@ namespace CEActZoneRemoval.Engines
                                     // Only override if page is tall and box is reasonably large
                                     if (top > pageHeight * 0.95 && boxHeight > baseTextHeight * 5)
                                     {
-                                        newBottom = (float)(bottom + 1.0f);
+                                        newBottom = bottom + 1.0f;
                                     }
                                     // A pure translation, so the upright text starts at newLeft
                                     // and newBottom.
@@ -940,7 +934,7 @@ namespace CEActZoneRemoval.Engines
                                     // Only override if page is tall and box is reasonably large
                                     if (bottom < pageHeight * 0.05 && new180BoxHeight > baseTextHeight * 5)
                                     {
-                                        new180Bottom = (float)(top - 1.0f);
+                                        new180Bottom = top - 1.0f;
                                     }
                                     // The matrix (-1, 0, 0, -1) rotates the text half a turn about
                                     // the new anchor point.
@@ -949,14 +943,14 @@ namespace CEActZoneRemoval.Engines
                                 case Rotation.e_Rotation90:
                                     // For rotation 90, the text is placed one text height plus 1
                                     // to the right of the left edge, near the bottom of the box.
-                                    float new90Left = (float)(left + textHeight + 1.0f);
-                                    float new90Bottom = (float)(top - Math.Abs(top - bottom) + 1.0f);
+                                    float new90Left = left + textHeight + 1.0f;
+                                    float new90Bottom = top - Math.Abs(top - bottom) + 1.0f;
                                     float new90BoxHeight = right - left;
                                     
                                     // Only override if page is wide and box is reasonably large
                                     if (left < pageHeight * 0.05f && new90BoxHeight > baseTextHeight * 5)
                                     {
-                                        new90Left = (float)(Math.Max(right - 1.0f, 0));
+                                        new90Left = Math.Max(right - 1.0f, 0);
                                     }
                                     // The matrix (0, 1, -1, 0) turns the text a quarter turn
                                     // counter-clockwise, so it reads upward from the anchor.
@@ -965,14 +959,14 @@ namespace CEActZoneRemoval.Engines
                                 case Rotation.e_Rotation270:
                                     // For rotation 270, the text is anchored one text height plus
                                     // 1 inside the right edge and just below the top.
-                                    float new270Left = (float)(right - 1.0f - textHeight);
+                                    float new270Left = right - 1.0f - textHeight;
                                     float new270Bottom = top - 1.0f;
                                     float new270BoxHeight = right - left;
                                     
                                     // Only override if page is wide and box is reasonably large
                                     if (right > pageHeight * 0.95f && new270BoxHeight > baseTextHeight * 5)
                                     {
-                                        new270Left = (float)(Math.Max(left + 1.0f, 0));
+                                        new270Left = Math.Max(left + 1.0f, 0);
                                     }
                                     // The matrix (0, -1, 1, 0) turns the text a quarter turn
                                     // clockwise, so it reads downward from the anchor.
@@ -981,14 +975,13 @@ namespace CEActZoneRemoval.Engines
                                 default:
                                     throw new ArgumentOutOfRangeException();
                             }
-                            MarkedContent markedContent2 = obj.GetMarkedContent();
-                            if (markedContent2 != null)
+                            MarkedContent markedContent = obj.GetMarkedContent();
+                            if (markedContent != null)
                             {
                                 // All operations are done with this MarkedContent until here.
                                 // An artifacts tag is needed to make sure this text is not included in the document structure in Acrobat Reader.
                                 // Otherwise the document will appear not accessible for blind people.
-                                PDFDictionary dict2 = PDFDictionary.Create();
-                                markedContent2.AddItem("Artifact", dict2);
+                                markedContent.AddItem("Artifact", PDFDictionary.Create());
                                 page.GenerateContent();
                             }
 
@@ -1146,8 +1139,7 @@ namespace CEActZoneRemoval.Engines
         /// </summary>
         private void RemoveRedactionAnnotations(PDFPage page, PagePosition pp)
         {
-            var pageBox = new RectF(pp.Left, pp.Bottom, pp.Right, pp.Top);
-            GraphicsObject graphicsObject = page.GetGraphicsObjectAtRectangle(pageBox, GraphicsObject.Type.e_TypeFormXObject);
+            GraphicsObject graphicsObject = page.GetGraphicsObjectAtRectangle(new RectF(pp.Left, pp.Bottom, pp.Right, pp.Top), GraphicsObject.Type.e_TypeFormXObject);
             if (graphicsObject?.GetFormXObject() != null)
             {
                 page.RemoveGraphicsObject(graphicsObject);
@@ -1163,9 +1155,9 @@ namespace CEActZoneRemoval.Engines
         /// </summary>
         private void SetOverlayAnnotation(PDFPage page, float left, float bottom, float right, float top, string text, bool hasOverlappingZones)
         {
-            using (Annot annot1 = page.AddAnnot(Annot.Type.e_Square, new RectF(left, bottom, right, top)))
+            using (Annot annot = page.AddAnnot(Annot.Type.e_Square, new RectF(left, bottom, right, top)))
             {
-                using (Square square = new Square(annot1))
+                using (Square square = new Square(annot))
                 {
                     square.SetFlags((int)(Annot.Flags.e_FlagPrint | Annot.Flags.e_FlagLocked | Annot.Flags.e_FlagLockedContents));
                     // With no border colour set, the border uses the fill colour, so the box shows
@@ -1190,7 +1182,7 @@ namespace CEActZoneRemoval.Engines
                     {
                         return;
                     }
-                    page.FlattenAnnot(annot1);
+                    page.FlattenAnnot(annot);
                     MarkRectAsArtifact(page, left, bottom, right, top);
                 }
             }
@@ -1209,8 +1201,7 @@ namespace CEActZoneRemoval.Engines
                 MarkedContent markedContent = formXObject.GetMarkedContent();
                 if (markedContent != null)
                 {
-                    PDFDictionary dict2 = PDFDictionary.Create();
-                    markedContent.AddItem("Artifact", dict2);
+                    markedContent.AddItem("Artifact", PDFDictionary.Create());
                     page.GenerateContent();
                 }
             }

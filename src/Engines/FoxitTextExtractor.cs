@@ -182,11 +182,11 @@ namespace CEActZoneRemoval.Engines
         {
             foreach (var line in ocrPage.Lines)
             {
-                var lastIndex = line.Words.Count;
+                var wordCount = line.Words.Count;
 
                 if (line.Height > 0.005)
                 {
-                    for (int i = 0; i < lastIndex - 1; i++)
+                    for (int i = 0; i < wordCount - 1; i++)
                     {
                         double overlap = line.Words[i].Right - line.Words[i + 1].Left;
                         if (overlap >= -0.001)
@@ -201,7 +201,7 @@ namespace CEActZoneRemoval.Engines
                     }
                 }
 
-                line.Words[lastIndex - 1].Width += 0.01;
+                line.Words[wordCount - 1].Width += 0.01;
             }
         }
 

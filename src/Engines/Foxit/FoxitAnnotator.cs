@@ -22,8 +22,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.IO;
-using System.Reflection.Metadata;
-using System.Runtime.InteropServices;
 using Path = System.IO.Path;
 
 
@@ -88,10 +86,9 @@ namespace CEActZoneRemoval.Engines.Foxit
                                 crop = page.GetBox(PDFPage.BoxType.e_MediaBox);
                             }
 
-                            var pauseCallback = (PauseCallback)null;
                             // The page content is parsed before any graphics object position is
                             // read or any object is inserted; no pause callback is given.
-                            page.StartParse(0, pauseCallback, false);
+                            page.StartParse(0, null, false);
                             Rotation rotation = page.GetRotation();
 
 
@@ -646,26 +643,26 @@ namespace CEActZoneRemoval.Engines.Foxit
                 // it uses the transformed label rect directly.
                 using (var pathObject = foxit.pdf.graphics.PathObject.Create())
                 {
-                    using (var p = new foxit.common.Path())
+                    using (var path = new foxit.common.Path())
                     {
                         switch (page.GetRotation())
                         {
                             case Rotation.e_Rotation0:
-                                p.AppendRect(new RectF(left - 1, yAdjustment, left + annoTextWidth, yAdjustment + 5));
+                                path.AppendRect(new RectF(left - 1, yAdjustment, left + annoTextWidth, yAdjustment + fontSize));
                                 break;
                             case Rotation.e_Rotation90:
-                                p.AppendRect(textObject.GetRect());
+                                path.AppendRect(textObject.GetRect());
                                 break;
                             case Rotation.e_Rotation180:
-                                p.AppendRect(textObject.GetRect());
+                                path.AppendRect(textObject.GetRect());
                                 break;
                             case Rotation.e_Rotation270:
-                                p.AppendRect(textObject.GetRect());
+                                path.AppendRect(textObject.GetRect());
                                 break;
                         }
 
 
-                        pathObject.SetPathData(p);
+                        pathObject.SetPathData(path);
                         pathObject.SetFillColor(FoxitHelper.GetFoxitColor(ZoneRemovalColors.DarkGrey));
                         pathObject.SetFillMode(FillMode.e_FillModeAlternate);
                         pathObject.SetStrokeState(true);
@@ -679,11 +676,11 @@ namespace CEActZoneRemoval.Engines.Foxit
 
                         // Marking the box as an Artifact keeps it out of the document's logical
                         // content, and the content is regenerated again so the tag is written.
-                        var mc1 = pathObject.GetMarkedContent();
-                        if (mc1 != null)
+                        var pathMarkedContent = pathObject.GetMarkedContent();
+                        if (pathMarkedContent != null)
                         {
                             PDFDictionary dict = PDFDictionary.Create();
-                            mc1.AddItem("Artifact", dict);
+                            pathMarkedContent.AddItem("Artifact", dict);
 
                             page.GenerateContent();
                         }
@@ -716,11 +713,11 @@ namespace CEActZoneRemoval.Engines.Foxit
             long position = page.GetLastGraphicsObjectPosition(GraphicsObject.Type.e_All);
             using (var pathObject = foxit.pdf.graphics.PathObject.Create())
             {
-                using (var p = new foxit.common.Path())
+                using (var path = new foxit.common.Path())
                 {
-                    p.AppendRect(new RectF(left - 1, bottom - 1, right + 1, top + 1));
+                    path.AppendRect(new RectF(left - 1, bottom - 1, right + 1, top + 1));
 
-                    pathObject.SetPathData(p);
+                    pathObject.SetPathData(path);
                     pathObject.SetFillColor(FoxitHelper.GetFoxitColor(ZoneRemovalColors.DarkGrey));
                     pathObject.SetFillMode(FillMode.e_FillModeNone);
                     pathObject.SetStrokeState(true);
@@ -735,11 +732,11 @@ namespace CEActZoneRemoval.Engines.Foxit
                     page.GenerateContent();
 
 
-                    var mc1 = pathObject.GetMarkedContent();
-                    if (mc1 != null)
+                    var pathMarkedContent = pathObject.GetMarkedContent();
+                    if (pathMarkedContent != null)
                     {
                         PDFDictionary dict = PDFDictionary.Create();
-                        mc1.AddItem("Artifact", dict);
+                        pathMarkedContent.AddItem("Artifact", dict);
 
                         page.GenerateContent();
                     }

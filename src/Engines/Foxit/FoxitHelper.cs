@@ -94,42 +94,41 @@ namespace CEActZoneRemoval.Engines.Foxit
 
     public static foxit.common.DateTime GetLocalDateTime()
     {
-      System.DateTimeOffset utcDateTime = System.DateTimeOffset.Now;
+      System.DateTimeOffset now = System.DateTimeOffset.Now;
       foxit.common.DateTime localTime = new foxit.common.DateTime();
-      localTime.year = (ushort)utcDateTime.Year;
-      localTime.month = (ushort)utcDateTime.Month;
-      localTime.day = (ushort)utcDateTime.Day;
-      localTime.hour = (ushort)utcDateTime.Hour;
-      localTime.minute = (ushort)utcDateTime.Minute;
-      localTime.second = (ushort)utcDateTime.Second;
-      localTime.utc_hour_offset = (short)utcDateTime.Offset.Hours;
-      localTime.utc_minute_offset = (ushort)Math.Abs(utcDateTime.Offset.Minutes);
+      localTime.year = (ushort)now.Year;
+      localTime.month = (ushort)now.Month;
+      localTime.day = (ushort)now.Day;
+      localTime.hour = (ushort)now.Hour;
+      localTime.minute = (ushort)now.Minute;
+      localTime.second = (ushort)now.Second;
+      localTime.utc_hour_offset = (short)now.Offset.Hours;
+      localTime.utc_minute_offset = (ushort)Math.Abs(now.Offset.Minutes);
       return localTime;
     }
 
     public static string RandomUID()
     {
-      var uid = Guid.NewGuid();
-      return uid.ToString();
+      return Guid.NewGuid().ToString();
     }
 
     internal static string UpdateRedactedString(string redacted, List<Common.PagePosition> pagePositions, string replacementPrefix)
     {
       for (int i = pagePositions.Count - 1; i >= 0; i--)
       {
-        var x = pagePositions[i];
-        if (x.EndIndex > 0)
+        var pagePosition = pagePositions[i];
+        if (pagePosition.EndIndex > 0)
         {
           if (redacted.Length > 0)
           {
             StringBuilder replacement = new StringBuilder();
-            replacement.Append($"{x.ReplacementPart}");
+            replacement.Append($"{pagePosition.ReplacementPart}");
 
-            if (x.StartIndex < redacted.Length && ((redacted[x.StartIndex] >= '0' && redacted[x.StartIndex] <= '9') || (redacted[x.StartIndex] >= 'A' && redacted[x.StartIndex] <= 'Z') || (redacted[x.StartIndex] >= '=' && redacted[x.StartIndex] <= 'z')))
+            if (pagePosition.StartIndex < redacted.Length && ((redacted[pagePosition.StartIndex] >= '0' && redacted[pagePosition.StartIndex] <= '9') || (redacted[pagePosition.StartIndex] >= 'A' && redacted[pagePosition.StartIndex] <= 'Z') || (redacted[pagePosition.StartIndex] >= '=' && redacted[pagePosition.StartIndex] <= 'z')))
             {
               replacement.Append(" ");
             }
-            if (x.StartIndex - 1 >= 0 && ((redacted[x.StartIndex - 1] >= '0' && redacted[x.StartIndex - 1] <= '9') || (redacted[x.StartIndex - 1] >= 'A' && redacted[x.StartIndex - 1] <= 'Z') || (redacted[x.StartIndex - 1] >= '=' && redacted[x.StartIndex - 1] <= 'z')))
+            if (pagePosition.StartIndex - 1 >= 0 && ((redacted[pagePosition.StartIndex - 1] >= '0' && redacted[pagePosition.StartIndex - 1] <= '9') || (redacted[pagePosition.StartIndex - 1] >= 'A' && redacted[pagePosition.StartIndex - 1] <= 'Z') || (redacted[pagePosition.StartIndex - 1] >= '=' && redacted[pagePosition.StartIndex - 1] <= 'z')))
             {
               replacement.Insert(0, ' ');
             }
@@ -138,7 +137,7 @@ namespace CEActZoneRemoval.Engines.Foxit
             {
               replacement.Insert(0, $"{replacementPrefix.Trim()} ");
             }
-            redacted = redacted.Insert(x.StartIndex, replacement.ToString());
+            redacted = redacted.Insert(pagePosition.StartIndex, replacement.ToString());
           }
         }
       }
@@ -150,22 +149,22 @@ namespace CEActZoneRemoval.Engines.Foxit
       for (int i = 0; i < pagePositions.Count; i++)
       {
         int startIndex = 0;
-        var x = pagePositions[i];
-        while (x.EndIndex == 0 && startIndex < original.Length)
+        var pagePosition = pagePositions[i];
+        while (pagePosition.EndIndex == 0 && startIndex < original.Length)
         {
-          var y = original.IndexOf(x.RedactedPart, startIndex, StringComparison.OrdinalIgnoreCase);
-          if (y == -1)
+          var originalIndex = original.IndexOf(pagePosition.RedactedPart, startIndex, StringComparison.OrdinalIgnoreCase);
+          if (originalIndex == -1)
           {
             break;
           }
 
-          var z = redacted.IndexOf(x.RedactedPart, startIndex, StringComparison.OrdinalIgnoreCase);
+          var redactedIndex = redacted.IndexOf(pagePosition.RedactedPart, startIndex, StringComparison.OrdinalIgnoreCase);
 
-          if (y != z)
+          if (originalIndex != redactedIndex)
           {
             try
             {
-              if (y > 0 && !original.Substring(0, y).Equals(redacted.Substring(0, y)))
+              if (originalIndex > 0 && !original.Substring(0, originalIndex).Equals(redacted.Substring(0, originalIndex)))
               {
                 return;
               }
@@ -175,12 +174,12 @@ namespace CEActZoneRemoval.Engines.Foxit
               return;
             }
 
-            x.StartIndex = y;
-            x.EndIndex = y + x.RedactedPart.Length;
-            original = original.Remove(x.StartIndex, x.RedactedPart.Length);
+            pagePosition.StartIndex = originalIndex;
+            pagePosition.EndIndex = originalIndex + pagePosition.RedactedPart.Length;
+            original = original.Remove(pagePosition.StartIndex, pagePosition.RedactedPart.Length);
           }
 
-          startIndex = y + 1;
+          startIndex = originalIndex + 1;
         }
       }
     }
